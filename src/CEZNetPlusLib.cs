@@ -11,6 +11,11 @@ namespace EZNetPlusCS
 
     public class CEZNetPlusLib : IDisposable
     {
+        // Bridge delegate types handed to the native Start as function pointers
+        private delegate void ON_FIRE_EVENT(short nEventId, int lParam);
+
+        private delegate void ON_FIRE_MSG(int lMsgId);
+
         // Internal Class Instance
         private unsafe CEZNetPlus* m_pNet = null;
 
@@ -267,6 +272,30 @@ namespace EZNetPlusCS
                 return "";
             }
         }
+
+        /// <summary>
+        /// Void wrapper like SetFormatCheck. The string is pinned only for the call, so the native
+        /// SetIP copies it.
+        /// </summary>
+        unsafe public void SetIP(string strIP)
+        {
+            try
+            {
+                CEZNetPlus* pUse = m_pNet;
+                if (pUse == null)
+                {
+                    return;
+                }
+                fixed (char* pi = strIP)
+                {
+                    pUse->SetIP(pi);
+                }
+            }
+            catch (Exception expt)
+            {
+                System.Console.WriteLine("SetIP() : Exception=" + expt.Message);
+            }
+        }
         
 
         /// <summary>
@@ -328,6 +357,41 @@ namespace EZNetPlusCS
         }
 
         /// <summary>
+        /// Returns -311 when the native object is gone or when the instance is already started.
+        /// Otherwise it keeps the bridge delegates alive and returns the native Start result.
+        /// </summary>
+        unsafe public int Start()
+        {
+            try
+            {
+                CEZNetPlus* pUse = m_pNet;
+                if (pUse == null)
+                {
+                    return -311;
+                }
+                if (m_bStarted != 0)
+                {
+                    return -311;
+                }
+                ON_FIRE_EVENT onFireEvent = new ON_FIRE_EVENT(OnFireEvent);
+                ON_FIRE_MSG onFireMsg = new ON_FIRE_MSG(OnFireMsg);
+                m_hDelHandleForEvent = GCHandle.Alloc(onFireEvent);
+                m_hDelHandleForMsg = GCHandle.Alloc(onFireMsg);
+                m_ipEvent = Marshal.GetFunctionPointerForDelegate(onFireEvent);
+                m_ipMsg = Marshal.GetFunctionPointerForDelegate(onFireMsg);
+                int result;
+                result = pUse->Start(m_ipEvent, m_ipMsg);
+                m_bStarted = 1;
+                return result;
+            }
+            catch (Exception expt)
+            {
+                System.Console.WriteLine("Start() : Exception=" + expt.Message);
+                return -220;
+            }
+        }
+
+        /// <summary>
         /// Returns -311 when the native object is gone or when the instance was never started.
         /// Otherwise it returns the native Stop result.
         /// </summary>
@@ -342,16 +406,15 @@ namespace EZNetPlusCS
             {
                 return -311;
             }
-            // The handles are freed and the started flag is cleared before the native Stop call.
-            // After this point, a callback delivered to a freed handle is no longer kept alive by
-            // it.
+            // The native Stop runs before the handles are freed: once it returns, no callback is
+            // running or to come, so none can reach a collected delegate.
+            int temp11;
+            temp11 = pUse->Stop();
             m_hDelHandleForEvent.Free();
             m_hDelHandleForMsg.Free();
             // A full collection is forced right after the delegate handles are released.
             GC.Collect();
             m_bStarted = 0;
-            int temp11;
-            temp11 = pUse->Stop();
             return temp11;
         }
 
