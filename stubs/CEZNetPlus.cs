@@ -190,9 +190,8 @@ namespace EZNetPlusCS
                         listener.Start();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    Error("Start: " + e.Message);
                     return Fail(-4, "Start");
                 }
                 m_pfnEvent = pfnEvent;
@@ -229,7 +228,8 @@ namespace EZNetPlusCS
                 Drop();
                 worker = m_worker;
             }
-            if (worker != Thread.CurrentThread)
+            // Called from a callback, Stop leaves the worker to end by itself.
+            if (!Monitor.IsEntered(m_callbackSync))
             {
                 worker.Join();
             }
@@ -273,7 +273,7 @@ namespace EZNetPlusCS
                     continue;
                 }
                 failed = 0;
-                Serve(sock);
+                Serve(sock, stop);
                 if (listener == null && stop.WaitHandle.WaitOne(T5 * 1000))
                 {
                     break;
@@ -281,10 +281,15 @@ namespace EZNetPlusCS
             }
         }
 
-        private void Serve(Socket sock)
+        private void Serve(Socket sock, CancellationToken stop)
         {
             lock (Sync)
             {
+                if (stop.IsCancellationRequested)
+                {
+                    sock.Close();
+                    return;
+                }
                 m_sock = sock;
                 m_connected = DateTime.Now;
                 State = 1;
@@ -564,7 +569,7 @@ namespace EZNetPlusCS
             }
         }
 
-        // A list header: format code 0 over two bits of length-byte count, then 1 to 3 length bytes.
+        // An item header: the format code over two bits of length-byte count, then 1 to 3 length bytes.
         private static byte[] Header(int nFormat, int nLength)
         {
             int n = nLength > 0xFFFF ? 3 : nLength > 0xFF ? 2 : 1;
@@ -735,7 +740,7 @@ namespace EZNetPlusCS
             {
                 if (!m_msgs.TryGetValue(lMsgId, out Msg m))
                 {
-                    return Fail(-1, "GetItem");
+                    return Fail(-1, bSub ? "GetSubItem" : "GetNextItem");
                 }
                 int p = Head(m.Body, m.Pos, out int nFormat, out int nLength);
                 if (bSub && p >= 0)
@@ -744,7 +749,7 @@ namespace EZNetPlusCS
                 }
                 if (p < 0)
                 {
-                    return Fail(-3, "GetItem");
+                    return Fail(-3, bSub ? "GetSubItem" : "GetNextItem");
                 }
                 return bFormat ? nFormat : nLength / Size(nFormat);
             }
@@ -880,19 +885,19 @@ namespace EZNetPlusCS
             {
                 Request(5);
             }
-            if (cleanLog && Directory.Exists("Log"))
+            try
             {
-                foreach (string file in Directory.GetFiles("Log", "*.log").Where(f => File.GetLastWriteTime(f) < now.AddDays(-LogRetention)))
+                foreach (string file in cleanLog && Directory.Exists("Log") ? Directory.GetFiles("Log", "*.log") : new string[0])
                 {
-                    try
+                    if (File.GetLastWriteTime(file) < now.AddDays(-LogRetention))
                     {
                         File.Delete(file);
                     }
-                    catch (Exception e)
-                    {
-                        Error("log clean-up: " + e.Message);
-                    }
                 }
+            }
+            catch (Exception e)
+            {
+                Error("log clean-up: " + e.Message);
             }
         }
     }

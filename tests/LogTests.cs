@@ -76,7 +76,7 @@ namespace EZNetPlusCS.Tests
             lib.SetLogRetention(2);
             Assert.Equal(-5, lib.SetLogDelTime(24));
             Assert.Equal(0, lib.SetLogDelTime((DateTime.Now.Hour + 1) % 24));
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             Assert.True(File.Exists("Log/old.log"));
             Assert.Equal(0, lib.SetLogDelTime(DateTime.Now.Hour));
             Assert.True(Net.Until(() => !File.Exists("Log/old.log")));
