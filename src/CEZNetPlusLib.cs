@@ -79,16 +79,6 @@ namespace EZNetPlusCS
  
         unsafe private void ReleaseNative()
         {
-            // IsAllocated is checked because the handles may never have been allocated, or may
-            // already have been freed by Stop. Freeing an unallocated GCHandle throws.
-            if (m_hDelHandleForEvent.IsAllocated)
-            {
-                m_hDelHandleForEvent.Free();
-            }
-            if (m_hDelHandleForMsg.IsAllocated)
-            {
-                m_hDelHandleForMsg.Free();
-            }
             // The field is copied to a local first so that the null test, Dtor and FreeHGlobal all
             // act on the same pointer.
             CEZNetPlus* pUse = m_pNet;
@@ -101,6 +91,18 @@ namespace EZNetPlusCS
                 // Clearing the pointer makes a second release a no-op. It also makes every wrapper
                 // method return its null-pointer result instead of touching freed memory.
                 m_pNet = null;
+            }
+            // The handles are freed only after Dtor, which stops a started instance, so no
+            // callback can reach a collected delegate. IsAllocated is checked because the handles
+            // may never have been allocated, or may already have been freed by Stop. Freeing an
+            // unallocated GCHandle throws.
+            if (m_hDelHandleForEvent.IsAllocated)
+            {
+                m_hDelHandleForEvent.Free();
+            }
+            if (m_hDelHandleForMsg.IsAllocated)
+            {
+                m_hDelHandleForMsg.Free();
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using EZNetPlusCS;
 using Xunit;
 
@@ -11,8 +12,13 @@ namespace EZNetPlusCS.Tests
             (Side passive, Side active) = Net.Pair(26001);
             Assert.Equal(2, passive.Lib.GetRuntimeState());
             Assert.Equal(2, active.Lib.GetRuntimeState());
+            // Stopped while messages keep arriving, no callback may reach a freed delegate.
+            Thread sender = new Thread(() => { while (passive.Lib.SendMsg(passive.Lib.CreateMsg(1, 1, 0)) == 0) { } });
+            sender.Start();
+            Assert.True(Net.Until(() => active.Msgs.Count > 100));
             Assert.Equal(0, active.Lib.Stop());
             Assert.True(Net.Until(() => passive.Saw(3)));
+            sender.Join();
             Assert.Equal(0, passive.Lib.GetRuntimeState());
             passive.Close();
             active.Lib.Dispose();
