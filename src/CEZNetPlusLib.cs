@@ -323,12 +323,12 @@ namespace EZNetPlusCS
         /// The delegate field is read once into a local. An unsubscribe that runs between the null
         /// check and the call therefore cannot cause a null invocation.
         /// </summary>
-        protected void raise_OnEZNetEvent(IntPtr value0, short value1, Int32 value2)
+        protected void raise_OnEZNetEvent(IntPtr pMyClass, short nEventId, Int32 lParam)
         {
             ON_EZNET_EVENT onEzNetEvent = this.m_onEvent;
             if (onEzNetEvent != null)
             {
-                onEzNetEvent(value0, value1, value2);
+                onEzNetEvent(pMyClass, nEventId, lParam);
             }
         }
 
@@ -349,12 +349,12 @@ namespace EZNetPlusCS
         /// <summary>
         /// Same single-read pattern as raise_OnEZNetEvent, for message notifications.
         /// </summary>
-        protected void raise_OnEZNetMsg(IntPtr value0, Int32 value1)
+        protected void raise_OnEZNetMsg(IntPtr pMyClass, Int32 lMsgId)
         {
             ON_EZNET_MSG onEzNetMsg = this.m_onMsg;
             if (onEzNetMsg != null)
             {
-                onEzNetMsg(value0, value1);
+                onEzNetMsg(pMyClass, lMsgId);
             }
         }
 
@@ -410,14 +410,14 @@ namespace EZNetPlusCS
             }
             // The native Stop runs before the handles are freed: once it returns, no callback is
             // running or to come, so none can reach a collected delegate.
-            int temp11;
-            temp11 = pUse->Stop();
+            int result;
+            result = pUse->Stop();
             m_hDelHandleForEvent.Free();
             m_hDelHandleForMsg.Free();
             // A full collection is forced right after the delegate handles are released.
             GC.Collect();
             m_bStarted = 0;
-            return temp11;
+            return result;
         }
 
         /// <summary>
@@ -1194,11 +1194,11 @@ namespace EZNetPlusCS
         /// </summary>
         private void OnFireEvent(short nEventId, int lParam)
         {
-            IntPtr temp = m_ipEvent;
-            ON_EZNET_EVENT temp2 = m_onEvent;
-            if (temp2 != null)
+            IntPtr pMyClass = m_ipEvent;
+            ON_EZNET_EVENT onEzNetEvent = m_onEvent;
+            if (onEzNetEvent != null)
             {
-                temp2(temp, nEventId, lParam);
+                onEzNetEvent(pMyClass, nEventId, lParam);
             }
         }
 
@@ -1208,11 +1208,11 @@ namespace EZNetPlusCS
         /// </summary>
         private void OnFireMsg(int lMsgId)
         {
-            IntPtr temp = m_ipMsg;
-            ON_EZNET_MSG temp2 = m_onMsg;
-            if (temp2 != null)
+            IntPtr pMyClass = m_ipMsg;
+            ON_EZNET_MSG onEzNetMsg = m_onMsg;
+            if (onEzNetMsg != null)
             {
-                temp2(temp, lMsgId);
+                onEzNetMsg(pMyClass, lMsgId);
             }
         }
          
