@@ -381,8 +381,7 @@ namespace EZNetPlusCS
                 m_hDelHandleForMsg = GCHandle.Alloc(onFireMsg);
                 m_ipEvent = Marshal.GetFunctionPointerForDelegate(onFireEvent);
                 m_ipMsg = Marshal.GetFunctionPointerForDelegate(onFireMsg);
-                int result;
-                result = pUse->Start(m_ipEvent, m_ipMsg);
+                int result = pUse->Start(m_ipEvent, m_ipMsg);
                 m_bStarted = 1;
                 return result;
             }
@@ -410,8 +409,7 @@ namespace EZNetPlusCS
             }
             // The native Stop runs before the handles are freed: once it returns, no callback is
             // running or to come, so none can reach a collected delegate.
-            int result;
-            result = pUse->Stop();
+            int result = pUse->Stop();
             m_hDelHandleForEvent.Free();
             m_hDelHandleForMsg.Free();
             // A full collection is forced right after the delegate handles are released.
@@ -433,9 +431,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->CreateMsg(nStream, nFunction, nWbit);
-                return result;
+                return pUse->CreateMsg(nStream, nFunction, nWbit);
             }
             catch (Exception expt)
             {
@@ -453,9 +449,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->CreateReplyMsg(lMsgId);
-                return result;
+                return pUse->CreateReplyMsg(lMsgId);
             }
             catch (Exception expt)
             {
@@ -473,9 +467,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->OpenListItem(lMsgId);
-                return result;
+                return pUse->OpenListItem(lMsgId);
             }
             catch (Exception expt)
             {
@@ -493,9 +485,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->CloseListItem(lMsgId);
-                return result;
+                return pUse->CloseListItem(lMsgId);
             }
             catch (Exception expt)
             {
@@ -513,9 +503,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendMsg(lMsgId);
-                return result;
+                return pUse->SendMsg(lMsgId);
             }
             catch (Exception expt)
             {
@@ -537,9 +525,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendMsgEx(lMsgId, nTransactionID);
-                return result;
+                return pUse->SendMsgEx(lMsgId, nTransactionID);
             }
             catch (Exception expt)
             {
@@ -557,9 +543,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->CloseMsg(lMsgId);
-                return result;
+                return pUse->CloseMsg(lMsgId);
             }
             catch (Exception expt)
             {
@@ -577,9 +561,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->AbortMsg(lMsgId);
-                return result;
+                return pUse->AbortMsg(lMsgId);
             }
             catch (Exception expt)
             {
@@ -639,9 +621,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->AddListItem(lMsgId, lSubItemCount);
-                return result;
+                return pUse->AddListItem(lMsgId, lSubItemCount);
             }
             catch (Exception expt)
             {
@@ -727,9 +707,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendS9F3(lMsgId);
-                return result;
+                return pUse->SendS9F3(lMsgId);
             }
             catch (Exception expt)
             {
@@ -747,9 +725,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendS9F5(lMsgId);
-                return result;
+                return pUse->SendS9F5(lMsgId);
             }
             catch (Exception expt)
             {
@@ -767,9 +743,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendS9F7(lMsgId);
-                return result;
+                return pUse->SendS9F7(lMsgId);
             }
             catch (Exception expt)
             {
@@ -787,9 +761,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SendS9F11(lMsgId);
-                return result;
+                return pUse->SendS9F11(lMsgId);
             }
             catch (Exception expt)
             {
@@ -841,9 +813,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetRuntimeState();
-                return result;
+                return pUse->GetRuntimeState();
             }
             catch (Exception expt)
             {
@@ -881,9 +851,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetListItemOpen(lMsgId);
-                return result;
+                return pUse->GetListItemOpen(lMsgId);
             }
             catch (Exception expt)
             {
@@ -901,9 +869,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetListItemClose(lMsgId);
-                return result;
+                return pUse->GetListItemClose(lMsgId);
             }
             catch (Exception expt)
             {
@@ -921,12 +887,10 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
                 // The native result is narrowed to short before it is widened back to int, so only
                 // the low 16 bits survive. For example, 70000 comes back as 4464, and 40000 comes
                 // back as -25536.
-                result = (short)pUse->GetListItem(lMsgId);
-                return result;
+                return (short)pUse->GetListItem(lMsgId);
             }
             catch (Exception expt)
             {
@@ -944,9 +908,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetNextItemFormat(lMsgId);
-                return result;
+                return pUse->GetNextItemFormat(lMsgId);
             }
             catch (Exception expt)
             {
@@ -964,9 +926,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetNextItemCount(lMsgId);
-                return result;
+                return pUse->GetNextItemCount(lMsgId);
             }
             catch (Exception expt)
             {
@@ -984,9 +944,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetSubItemFormat(lMsgId);
-                return result;
+                return pUse->GetSubItemFormat(lMsgId);
             }
             catch (Exception expt)
             {
@@ -1004,9 +962,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetSubItemCount(lMsgId);
-                return result;
+                return pUse->GetSubItemCount(lMsgId);
             }
             catch (Exception expt)
             {
@@ -1046,9 +1002,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->get_LogRetention();
-                return result;
+                return pUse->get_LogRetention();
             }
             catch (Exception expt)
             {
@@ -1066,9 +1020,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetFormatCheck();
-                return result;
+                return pUse->GetFormatCheck();
             }
             catch (Exception expt)
             {
@@ -1090,9 +1042,7 @@ namespace EZNetPlusCS
                 {
                     return -311.0;
                 }
-                double result;
-                result = pUse->GetSysByte(lMsgId);
-                return result;
+                return pUse->GetSysByte(lMsgId);
             }
             catch (Exception expt)
             {
@@ -1113,9 +1063,7 @@ namespace EZNetPlusCS
                 {
                     return -311.0;
                 }
-                double result;
-                result = pUse->GetSysByteEx(nTransactionID);
-                return result;
+                return pUse->GetSysByteEx(nTransactionID);
             }
             catch (Exception expt)
             {
@@ -1154,9 +1102,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->SetLogDelTime(nDelTime);
-                return result;
+                return pUse->SetLogDelTime(nDelTime);
             }
             catch (Exception expt)
             {
@@ -1177,9 +1123,7 @@ namespace EZNetPlusCS
                 {
                     return -311;
                 }
-                int result;
-                result = pUse->GetMsgQueSize();
-                return result;
+                return pUse->GetMsgQueSize();
             }
             catch (Exception expt)
             {
@@ -1194,11 +1138,10 @@ namespace EZNetPlusCS
         /// </summary>
         private void OnFireEvent(short nEventId, int lParam)
         {
-            IntPtr pMyClass = m_ipEvent;
             ON_EZNET_EVENT onEzNetEvent = m_onEvent;
             if (onEzNetEvent != null)
             {
-                onEzNetEvent(pMyClass, nEventId, lParam);
+                onEzNetEvent(m_ipEvent, nEventId, lParam);
             }
         }
 
@@ -1208,11 +1151,10 @@ namespace EZNetPlusCS
         /// </summary>
         private void OnFireMsg(int lMsgId)
         {
-            IntPtr pMyClass = m_ipMsg;
             ON_EZNET_MSG onEzNetMsg = m_onMsg;
             if (onEzNetMsg != null)
             {
-                onEzNetMsg(pMyClass, lMsgId);
+                onEzNetMsg(m_ipMsg, lMsgId);
             }
         }
          
