@@ -595,7 +595,7 @@ namespace EZNetPlusCS
         /// The bool is mapped to 1 for true and 0 for false before it goes to the short overload of
         /// the native call.
         /// </summary>
-        unsafe public void SetFormatCheck([MarshalAs(UnmanagedType.U1)]bool bFormatCheck)
+        unsafe public void SetFormatCheck(bool bFormatCheck)
         {
             try
             {
@@ -604,7 +604,7 @@ namespace EZNetPlusCS
                 {
                     return;
                 }
-                pUse->SetFormatCheck((short)((!bFormatCheck) ? 0 : 1));
+                pUse->SetFormatCheck((short)(bFormatCheck ? 1 : 0));
             }
             catch (Exception expt)
             {
